@@ -50,4 +50,26 @@ internal static class TestRoot
 
     public static IEnumerable<ImportDocument> Docs(int from, int count) =>
         Enumerable.Range(from, count).Select(i => Doc(Labels[i % 3], i));
+
+    /// <summary>A root with 18 training, 6 calibration and 6 test documents; the test documents carry work processes.</summary>
+    public static string Filled(Action<BuilderSettings>? settings = null)
+    {
+        var root = New(settings);
+        DatasetStore.Import(root, "training", Docs(0, 18));
+        DatasetStore.Import(root, "calibration", Docs(100, 6));
+        DatasetStore.Import(root, "test", Docs(200, 6).Select(d => d with { WorkProcessKey = Work[d.Label] }));
+        return root;
+    }
+
+    private static readonly Dictionary<string, string> Work = new() { ["grant"] = "grant-final", ["invoice"] = "invoice-pay", ["appeal"] = "appeal-new" };
+
+    /// <summary>Settings for a hybrid with a matching catalog, additional signals and automatic groups.</summary>
+    public static void Hybrid(string root)
+    {
+        File.WriteAllText(Path.Combine(root, "matching-catalog.json"), Encoding.UTF8.GetString(Catalog)
+            .Replace("\"name\":\"Subsidie\",", "\"name\":\"Subsidie\",\"signals\":[\"regeling\"],")
+            .Replace("\"name\":\"Factuur\",", "\"name\":\"Factuur\",\"signals\":[\"btw\",\"rekening\"],"));
+        File.WriteAllText(Path.Combine(root, "additional-signals.json"), """{"mode":"boost","rules":[{"ref":"r1","processKey":"appeal","phrases":["hoorzitting"],"weight":1}]}""");
+        Configure(root, s => { s.TrainHybrid = true; s.UseAdditionalSignals = true; s.AutomaticTrainingGroups = true; });
+    }
 }

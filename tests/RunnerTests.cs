@@ -1,0 +1,92 @@
+using System.Text.Json.Nodes;
+using CESelectionListBuilder;
+using CESelectionListModel;
+
+namespace CESelectionListBuilder.Tests;
+
+public class RunnerTests
+{
+    private static readonly BuilderRunner Runner = new(TestRoot.Python);
+
+    private static ModelSnapshot Open(string root, string version) => new(BuilderPaths.Version(root, version));
+
+    private static JsonObject Iteration(string root, string version, string file) =>
+        JsonNode.Parse(File.ReadAllText(Path.Combine(root, "data", "iterations", version, file)))!.AsObject();
+
+    [Fact]
+    public async Task TrainPublishesAVersionThatPassedParity()
+    {
+        var root = TestRoot.Filled();
+        var version = await Runner.RunAsync(root, "train");
+        using var model = Open(root, version);
+        Assert.Equal(3, model.Manifest.Schema);
+        Assert.Null(model.Hybrid);
+        Assert.Equal(DatasetStore.Snapshot(root, "training").DatasetId, model.Manifest.TrainingDatasetId);
+        Assert.Equal("passed", Iteration(root, version, "status.json")["parity"]!.GetValue<string>());
+        Assert.Equal(version, BuilderRunner.ReadState(root).LastVersion);
+        Assert.Equal("grant", model.Predict(TestRoot.Doc("grant", 50).Text).TopThree[0]);
+    }
+
+    [Fact]
+    public async Task GroupWritesTheAnalysisWithoutAVersion()
+    {
+        var root = TestRoot.Filled();
+        var version = await Runner.RunAsync(root, "group");
+        Assert.False(Directory.Exists(BuilderPaths.Version(root, version)));
+        Assert.Equal(18, Iteration(root, version, "report.json")["assignments"]!.AsArray().Count);
+        Assert.Null(BuilderRunner.ReadState(root).LastVersion);
+    }
+
+    [Fact]
+    public async Task CalibrateAndTestCertifyOnceAndTestNeedsACalibration()
+    {
+        var root = TestRoot.Filled(s => s.MaximumErrorRate = 0.5);
+        var trained = await Runner.RunAsync(root, "train");
+        var calibrated = await Runner.RunAsync(root, "calibrate", trained);
+        using (var model = Open(root, calibrated))
+            Assert.True(model.Acceptance.Calibrated && model.Acceptance.MinimumScore is not null && model.Acceptance.MinimumMargin is not null);
+        var tested = await Runner.RunAsync(root, "test", calibrated);
+        using (var model = Open(root, tested))
+            Assert.True(model.Acceptance is { Certified: true, FreshTest: true, Errors: 0 } && model.Acceptance.ErrorUpperBound <= 0.5);
+        Assert.NotNull(Iteration(root, tested, "report.json")["hierarchyComparison"]!["methods"]!["svm"]);
+        Assert.Contains(DatasetStore.Snapshot(root, "test").Rows[0].Fingerprint, File.ReadAllText(Path.Combine(root, "models", "used-test-documents.json")));
+        var again = await Runner.RunAsync(root, "test", calibrated);
+        using (var model = Open(root, again))
+            Assert.False(model.Acceptance.Certified || model.Acceptance.FreshTest);
+        var failure = await Assert.ThrowsAsync<InvalidOperationException>(() => Runner.RunAsync(root, "test", trained));
+        Assert.Contains("Calibrate this version", failure.Message);
+        var failed = Directory.GetDirectories(Path.Combine(root, "data", "iterations")).Select(Path.GetFileName).Max()!;
+        Assert.Equal("failed", Iteration(root, failed, "status.json")["state"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task HybridWithSignalsAndGroupsTrainsTestsAndRefits()
+    {
+        var root = TestRoot.Filled(s => s.MaximumErrorRate = 0.5);
+        TestRoot.Hybrid(root);
+        var trained = await Runner.RunAsync(root, "train");
+        using var model = Open(root, trained);
+        Assert.Equal(4, model.Manifest.Schema);
+        Assert.Equal(ModelJson.Hash(File.ReadAllBytes(Path.Combine(root, "additional-signals.json"))), model.Hybrid!.Signals!.ConfigurationHash);
+        Assert.Contains("trainingGrouping", File.ReadAllText(Path.Combine(BuilderPaths.Version(root, trained), "hybrid.json")));
+        var tested = await Runner.RunAsync(root, "test", await Runner.RunAsync(root, "calibrate", trained));
+        Assert.NotNull(Iteration(root, tested, "report.json")["hierarchyComparison"]!["methods"]!["ocsvm"]);
+        var refit = await Runner.RunAsync(root, "refit-hybrid", trained);
+        using var refitted = Open(root, refit);
+        Assert.Equal((trained, model.Manifest.SvmModelId), (refitted.Manifest.SourceVersionId, refitted.Manifest.SvmModelId));
+        foreach (var file in BuilderRefit.PreservedFiles)
+            Assert.Equal(File.ReadAllBytes(Path.Combine(BuilderPaths.Version(root, trained), file)), File.ReadAllBytes(Path.Combine(BuilderPaths.Version(root, refit), file)));
+    }
+
+    [Fact]
+    public async Task AutomaticCycleActivatesACertifiedVersionAndThenWaitsForNewDocuments()
+    {
+        var root = TestRoot.Filled(s => { s.AutomaticTraining = true; s.AutomaticActivation = true; s.MaximumErrorRate = 0.5; });
+        await Runner.RunAutomaticAsync(root, default);
+        var state = BuilderRunner.ReadState(root);
+        Assert.NotNull(state.ActiveVersion);
+        Assert.False(state.ActiveProposalsOnly);
+        await Runner.RunAutomaticAsync(root, default);
+        Assert.Equal(state.LastVersion, BuilderRunner.ReadState(root).LastVersion);
+    }
+}

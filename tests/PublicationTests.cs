@@ -53,7 +53,7 @@ public class PublicationTests
     [Fact]
     public async Task WorkProcessRulesMakeANewVersionThatResolvesWorkProcesses()
     {
-        var root = TestRoot.Filled(s => s.WorkProcessRulesPath = "rules.json");
+        var root = TestRoot.Filled(s => { s.WorkProcessRulesPath = "rules.json"; s.MaximumErrorRate = 0.5; });
         var trained = await Runner.RunAsync(root, "train");
         File.WriteAllText(Path.Combine(root, "rules.json"), """{"version":"1","rules":[{"processKey":"grant","workProcessKey":"grant-final","phrases":["subsidie","aanvraag"]},{"processKey":"invoice","workProcessKey":"invoice-pay","phrases":["factuur","betaling"]},{"processKey":"appeal","workProcessKey":"appeal-new","phrases":["bezwaar","besluit"]}]}""");
         var ruled = await Runner.UpdateWorkProcessRulesAsync(root, trained);
@@ -69,6 +69,9 @@ public class PublicationTests
         var tested = await Runner.RunAsync(root, "test", await Runner.RunAsync(root, "calibrate", ruled));
         var work = JsonNode.Parse(File.ReadAllText(Path.Combine(root, "data", "iterations", tested, "report.json")))!["hierarchyComparison"]!["methods"]!["svm"]!["workProcess"]!;
         Assert.Equal(1.0, work["workResolution"]!.GetValue<double>());
+        BuilderRunner.Activate(root, tested, proposalsOnly: false);
+        var embedded = JsonNode.Parse(Convert.FromBase64String(ActiveManifest(root)["workProcessMainManifest"]!.GetValue<string>()))!;
+        Assert.True(embedded["allowAutomaticAcceptance"]!.GetValue<bool>());
         File.WriteAllText(Path.Combine(root, "rules.json"), """{"version":"2","rules":[{"processKey":"grant","workProcessKey":"invoice-pay","phrases":["subsidie"]}]}""");
         Assert.Contains("not a subprocess", (await Assert.ThrowsAsync<InvalidDataException>(() => Runner.UpdateWorkProcessRulesAsync(root, trained))).Message);
     }

@@ -24,7 +24,12 @@ public class RunnerTests
         Assert.Equal(DatasetStore.Snapshot(root, "training").DatasetId, model.Manifest.TrainingDatasetId);
         Assert.Equal("passed", Iteration(root, version, "status.json")["parity"]!.GetValue<string>());
         Assert.Equal(version, BuilderRunner.ReadState(root).LastVersion);
-        Assert.Equal("grant", model.Predict(TestRoot.Doc("grant", 50).Text).TopThree[0]);
+        Assert.Equal(("Proposal", "grant"), (model.Predict(TestRoot.Doc("grant", 50).Text).DecisionStatus, model.Predict(TestRoot.Doc("grant", 50).Text).TopThree[0]));
+        Assert.Equal("Unmatched", model.Predict("onbekend woord", "text-v1").DecisionStatus);
+        Assert.Throws<InvalidDataException>(() => model.Predict("subsidie", "ocr-v2"));
+        model.Dispose();
+        File.AppendAllText(Path.Combine(BuilderPaths.Version(root, version), "tfidf.json"), " ");
+        Assert.Contains("tfidf.json", Assert.Throws<InvalidDataException>(() => Open(root, version)).Message);
     }
 
     [Fact]

@@ -35,6 +35,8 @@ public class PublicationTests
     {
         var root = TestRoot.Filled();
         var trained = await Runner.RunAsync(root, "train");
+        using (BuilderPaths.Lock(root, ".operation"))
+            Assert.Throws<IOException>(() => BuilderRunner.Activate(root, trained));
         BuilderRunner.Activate(root, trained);
         var models = Path.Combine(root, "models");
         var state = BuilderRunner.ReadState(root);

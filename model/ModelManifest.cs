@@ -17,6 +17,7 @@ public sealed class ModelManifest
     public string? TestDatasetId { get; set; }
     public Dictionary<string, string> Files { get; set; } = [];
     public byte[]? WorkProcessMainManifest { get; set; }
+    public bool AllowAutomaticAcceptance { get; set; }
     public AcceptancePolicy Acceptance { get; set; } = new();
 }
 

@@ -74,7 +74,7 @@ internal static class BuilderHybrid
         foreach (var row in snapshot.Rows)
         {
             ct.ThrowIfCancellationRequested();
-            var text = File.ReadAllText(row.TextPath);
+            var text = Encoding.UTF8.GetString(File.ReadAllBytes(row.TextPath));
             // Text read from disk must still match the hash recorded at import; otherwise evidence
             // would not match the dataset the model is trained on.
             if (ModelJson.Hash(text) != row.TextHash) throw new InvalidDataException("Dataset text changed after import.");

@@ -112,7 +112,7 @@ public static class DatasetStore
   // Ordering by fingerprint makes the snapshot identity independent of batch layout.
   var rows=ReadAll(root).Where(r=>r.Role==role).OrderBy(r=>r.Fingerprint,StringComparer.Ordinal).ToList();
   // Every file is checked against both hashes, so any edit after import is detected.
-  foreach(var r in rows){string t=File.ReadAllText(r.TextPath,Encoding.UTF8);if(ModelJson.Hash(t)!=r.TextHash||Fingerprint(t)!=r.Fingerprint)throw new InvalidDataException("Dataset text changed after import.");}
+  foreach(var r in rows){string t=Encoding.UTF8.GetString(File.ReadAllBytes(r.TextPath));if(ModelJson.Hash(t)!=r.TextHash||Fingerprint(t)!=r.Fingerprint)throw new InvalidDataException("Dataset text changed after import.");}
   return new DatasetSnapshot(SnapshotIdentity(rows),rows);
  }
  /// <summary>

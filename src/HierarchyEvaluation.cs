@@ -17,7 +17,7 @@ internal static class HierarchyEvaluation {
         var comparison = new Dictionary<string, object>();
         foreach (var method in methods) {
             var rows = new List<Row>(); var work = new List<WorkProcessComparison>(); foreach (var row in snapshot.Rows) {
-                ct.ThrowIfCancellationRequested(); var text = File.ReadAllText(row.TextPath);
+                ct.ThrowIfCancellationRequested(); var text = System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(row.TextPath));
                 var pages = row.PageLengths == null ? null : row.ReadPages(text);
                 var pred = ms.Predict(text, extractionProfile: row.ExtractionProfile ?? "", method: method, pageTexts: pages);
                 // An Unmatched decision or an empty top three both map to the unmatched sentinel,

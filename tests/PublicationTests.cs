@@ -11,6 +11,12 @@ public class PublicationTests
     private static JsonObject ActiveManifest(string root) =>
         JsonNode.Parse(File.ReadAllText(Path.Combine(root, "models", "active", "manifest.json")))!.AsObject();
 
+    private static string ActivePrediction(string root)
+    {
+        using var active = new ModelSnapshot(Path.Combine(root, "models", "active"));
+        return active.Predict(TestRoot.Doc("invoice", 100).Text).DecisionStatus;
+    }
+
     [Fact]
     public async Task ActivationNeedsACertificateForAutomaticAcceptanceAndRollsBack()
     {
@@ -23,11 +29,14 @@ public class PublicationTests
         var certified = await Runner.RunAsync(root, "test", await Runner.RunAsync(root, "calibrate", trained));
         BuilderRunner.Activate(root, certified, proposalsOnly: false);
         Assert.True(ActiveManifest(root)["allowAutomaticAcceptance"]!.GetValue<bool>());
+        Assert.Equal("Accepted", ActivePrediction(root));
         var state = BuilderRunner.ReadState(root);
         Assert.Equal((certified, trained, false, true), (state.ActiveVersion, state.PreviousActiveVersion, state.ActiveProposalsOnly, state.PreviousProposalsOnly));
         BuilderRunner.Rollback(root);
         Assert.Equal((trained, true), (BuilderRunner.ReadState(root).ActiveVersion, BuilderRunner.ReadState(root).ActiveProposalsOnly));
         Assert.Equal(trained, ActiveManifest(root)["versionId"]!.GetValue<string>());
+        BuilderRunner.Activate(root, certified);
+        Assert.Equal("Proposal", ActivePrediction(root));
     }
 
     [Fact]

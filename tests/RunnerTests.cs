@@ -17,6 +17,7 @@ public class RunnerTests
     public async Task TrainPublishesAVersionThatPassedParity()
     {
         var root = TestRoot.Filled();
+        DatasetStore.Import(root, "training", [new("\uFEFFΦΟΡΟΣ ΠΡΟΣΤΙΜΟΥ factuur bedrag", "invoice")]);
         var version = await Runner.RunAsync(root, "train");
         using var model = Open(root, version);
         Assert.Equal(3, model.Manifest.Schema);
@@ -65,10 +66,25 @@ public class RunnerTests
     }
 
     [Fact]
+    public async Task ACalibrationWithoutCoverageCertifiesNothing()
+    {
+        var root = TestRoot.New(s => s.MaximumErrorRate = 0.5);
+        DatasetStore.Import(root, "training", TestRoot.Docs(0, 18));
+        DatasetStore.Import(root, "calibration", [new("onbekend woord", "grant"), new("ander woord", "invoice")]);
+        DatasetStore.Import(root, "test", new[] { "factuur betaling bedrag rekening btw", "subsidie aanvraag gemeente regeling bijdrage", "bezwaar besluit beroep hoorzitting uitspraak" }.Select((text, i) => new ImportDocument(text + " " + text, TestRoot.Labels[i])));
+        var tested = await Runner.RunAsync(root, "test", await Runner.RunAsync(root, "calibrate", await Runner.RunAsync(root, "train")));
+        using var model = Open(root, tested);
+        Assert.Equal((0, false), (model.Acceptance.Accepted, model.Acceptance.Certified));
+    }
+
+    [Fact]
     public async Task HybridWithSignalsAndGroupsTrainsTestsAndRefits()
     {
         var root = TestRoot.Filled(s => s.MaximumErrorRate = 0.5);
         TestRoot.Hybrid(root);
+        // A text that starts with a byte order mark is read back as it was imported.
+        var marked = TestRoot.Doc("appeal", 300, work: "appeal-new");
+        DatasetStore.Import(root, "test", [marked with { Text = "\uFEFF" + marked.Text, Pages = new Dictionary<int, string> { [1] = "\uFEFF" + marked.Pages![1], [2] = marked.Pages[2] } }]);
         var trained = await Runner.RunAsync(root, "train");
         using var model = Open(root, trained);
         Assert.Equal(4, model.Manifest.Schema);
@@ -76,6 +92,13 @@ public class RunnerTests
         Assert.Contains("trainingGrouping", File.ReadAllText(Path.Combine(BuilderPaths.Version(root, trained), "hybrid.json")));
         var tested = await Runner.RunAsync(root, "test", await Runner.RunAsync(root, "calibrate", trained));
         Assert.NotNull(Iteration(root, tested, "report.json")["hierarchyComparison"]!["methods"]!["ocsvm"]);
+        BuilderRunner.Activate(root, tested, proposalsOnly: false);
+        using (var active = new ModelSnapshot(Path.Combine(root, "models", "active")))
+        {
+            // The thresholds belong to the hybrid ranking, so only that ranking is accepted.
+            var calibration = TestRoot.Doc("invoice", 100);
+            Assert.Equal(("Accepted", "Proposal"), (active.Predict(calibration.Text, method: PredictionMethod.Ocsvm, pageTexts: calibration.Pages).DecisionStatus, active.Predict(calibration.Text).DecisionStatus));
+        }
         var refit = await Runner.RunAsync(root, "refit-hybrid", trained);
         using var refitted = Open(root, refit);
         Assert.Equal((trained, model.Manifest.SvmModelId), (refitted.Manifest.SourceVersionId, refitted.Manifest.SvmModelId));

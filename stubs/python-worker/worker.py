@@ -299,7 +299,9 @@ def run(request_path):
                           minimumMargin=minimum_margin, reason=reason)
         else:
             acceptance = dict(source["acceptance"])
-            eligible = [r for r in ranked if r[0] >= acceptance["minimumScore"] and r[1] >= acceptance["minimumMargin"]]
+            # A calibration without safe coverage accepts nothing, whatever its placeholder thresholds.
+            eligible = [] if acceptance["reason"] == "NO_SAFE_CALIBRATION_COVERAGE" else \
+                [r for r in ranked if r[0] >= acceptance["minimumScore"] and r[1] >= acceptance["minimumMargin"]]
             n, errors = len(eligible), sum(1 for r in eligible if not r[2])
             bound = 1.0 if n == 0 or errors == n else float(beta.ppf(req["confidenceLevel"], errors + 1, n - errors))
             certified = bool(req["filteredKnownTestDocuments"]) and n > 0 and bound <= req["maximumErrorRate"]

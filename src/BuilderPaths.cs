@@ -1,4 +1,3 @@
-using System.Text.Json;
 using CESelectionListModel;
 
 namespace CESelectionListBuilder;
@@ -25,7 +24,7 @@ public static class BuilderPaths
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        File.WriteAllBytes(temporary, JsonSerializer.SerializeToUtf8Bytes(value, value.GetType(), ModelJson.Options));
+        ModelJson.Write(temporary, value);
         File.Move(temporary, path, overwrite: true);
     }
 

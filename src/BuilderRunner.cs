@@ -46,8 +46,8 @@ public sealed class BuilderRunner
         {
             var state = ReadState(root);
             // The same dataset and recipe are skipped if they were either attempted automatically
-            // or already trained. The attempt is recorded before training starts (lines 51 to 53),
-            // so a failing dataset is not retried on every automatic cycle. State written before
+            // or already trained. The attempt is recorded before training starts, so a failing
+            // dataset is not retried on every automatic cycle. State written before
             // recipes were tracked has no recipe id and counts as "svm-v1".
             if (state.LastAutomaticAttemptDatasetId == snapshot.DatasetId &&
                 (state.LastAutomaticAttemptRecipeId ?? "svm-v1") == expectedRecipe ||
@@ -59,8 +59,7 @@ public sealed class BuilderRunner
         }
         var source = command is "train" or "group" ? null : BuilderPaths.Version(root,
             sourceVersion ?? throw new ArgumentException("Select a source version."));
-        bool trainHybrid = command == "train" && settings.TrainHybrid;
-        var hybridEligible = trainHybrid;
+        var hybridEligible = command == "train" && settings.TrainHybrid;
         ModelManifest? sourceManifest = null; string? sourceHash = null;
         if (source is not null)
         {
@@ -133,7 +132,7 @@ public sealed class BuilderRunner
                 ? await Task.Run(() => BuilderHybrid.Prepare(root, settings, snapshot,
                     refit ? null : source, iteration, Progress, maximumTime.Token), maximumTime.Token)
                 : null;
-            CESelectionListModel.ModelJson.Write(requestPath, new
+            ModelJson.Write(requestPath, new
             {
                 operation = command,
                 versionId = version,
@@ -169,7 +168,7 @@ public sealed class BuilderRunner
             start.Environment["PYTHONNOUSERSITE"] = "1";
             start.Environment["OMP_NUM_THREADS"] = "4";
             using var process = Process.Start(start) ?? throw new InvalidOperationException("Could not start the bundled Python worker.");
-            var output2Task = process.StandardOutput.ReadToEndAsync(); var errorTask = process.StandardError.ReadToEndAsync();
+            var outputTask = process.StandardOutput.ReadToEndAsync(); var errorTask = process.StandardError.ReadToEndAsync();
             // On cancellation or timeout the whole worker tree is killed and awaited before the
             // exception is rethrown, so no Python child keeps writing into the iteration folder.
             try { await process.WaitForExitAsync(maximumTime.Token); }
@@ -181,7 +180,7 @@ public sealed class BuilderRunner
             }
             // Both streams were read concurrently from start. Reading them one after the other
             // could deadlock once the worker fills the other pipe's buffer.
-            string outputText = await output2Task; var errorText = await errorTask;
+            string outputText = await outputTask; var errorText = await errorTask;
             File.WriteAllText(Path.Combine(iteration, "worker-output.jsonl"), outputText);
             File.WriteAllText(Path.Combine(iteration, "worker-errors.txt"), errorText);
             if (process.ExitCode != 0) throw new InvalidOperationException("Python worker failed: " + outputText.Trim());
@@ -273,8 +272,7 @@ public sealed class BuilderRunner
         var version = await RunAsync(root, "train", null, ct, automatic: true);
         if (string.IsNullOrEmpty(version)) return;
         // Automatic runs chain calibrate and then test on the new version, and only when those
-        // splits have documents. A skipped training run returns an empty string and ends the chain
-        // at line 225.
+        // splits have documents. A skipped training run returns an empty string and ends the chain.
         if (settings.AutomaticActivation && DatasetStore.Snapshot(root, "calibration").Rows.Count > 0)
         {
             version = await RunAsync(root, "calibrate", version, ct);
@@ -288,11 +286,11 @@ public sealed class BuilderRunner
         var bytes = File.ReadAllBytes(reportPath);
         using var report = JsonDocument.Parse(bytes);
         using var hybrid = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(modelFolder, "hybrid.json")));
-        var root = report.RootElement; JsonElement grouping;
+        var root = report.RootElement;
         if (!hybrid.RootElement.TryGetProperty(
-            "trainingGrouping", out grouping) ||
-            root.GetProperty("algorithm").GetString() != "training-word3-5-tfidf-complete-link-v1" ||
-            grouping.GetProperty("algorithm").GetString() != "training-word3-5-tfidf-complete-link-v1" ||
+            "trainingGrouping", out var grouping) ||
+            root.GetProperty("algorithm").GetString() != BuilderHybrid.GroupingAlgorithm ||
+            grouping.GetProperty("algorithm").GetString() != BuilderHybrid.GroupingAlgorithm ||
             root.GetProperty("datasetId").GetString() != snapshot.DatasetId ||
             root.GetProperty("similarity").GetDouble() != similarity ||
             grouping.GetProperty("analysisId").GetString() != root.GetProperty("analysisId").GetString() ||
@@ -429,7 +427,7 @@ public sealed class BuilderRunner
         File.WriteAllText(manifestPath, manifest.ToJsonString(ModelJson.Options));
         // Opening the staging folder as a snapshot validates the edited manifest before the
         // journal is written and anything is moved.
-        using (_ = new ModelSnapshot(Path.Combine(models, staging))) { }
+        using (new ModelSnapshot(Path.Combine(models, staging))) { }
         var publicationPath = Path.Combine(models, "publication.json");
         // The journal is written before the active folder is touched. If the process stops between
         // the two moves, RecoverPublication finds the journal at the next locked operation and
@@ -463,7 +461,7 @@ public sealed class BuilderRunner
         // Retries up to five IOExceptions with waits of 100, 200, 300, 400 and 500 ms. The sixth
         // failure propagates to the caller, which rolls back.
         for (int attempt = 0; ; ++attempt) try { Directory.Move(source, target); break; }
-        catch (IOException) when (attempt < 5) { System.Threading.Thread.Sleep(100 * (attempt + 1)); }
+        catch (IOException) when (attempt < 5) { Thread.Sleep(100 * (attempt + 1)); }
     }
     /// <summary>
     /// Undoes an interrupted publication. If a backup folder exists, it is the last complete active

@@ -29,11 +29,11 @@ internal static class BuilderHybrid
             scoring = ModelJson.Hash(scoring + "\nlocal-nfkc-signals-v1\n" + ModelJson.Hash(BuilderSignals.Read(root, settings)));
         // Grouping similarity only changes the id when automatic groups are used in hybrid
         // training.
-        var regularized = settings.TrainHybrid && settings.AutomaticTrainingGroups ? ModelJson.Hash(scoring + "\n" + GroupingAlgorithm + "\n" +
+        var grouped = settings.TrainHybrid && settings.AutomaticTrainingGroups ? ModelJson.Hash(scoring + "\n" + GroupingAlgorithm + "\n" +
             settings.GroupingSimilarity.ToString("R", System.Globalization.CultureInfo.InvariantCulture)) : scoring;
         // Each optional part wraps the previous hash, so the order of these steps is part of the
         // id; reordering them changes every recipe id.
-        return settings.ImportTextProfile is null ? regularized : ModelJson.Hash(regularized + "\n" + settings.ImportTextProfile);
+        return settings.ImportTextProfile is null ? grouped : ModelJson.Hash(grouped + "\n" + settings.ImportTextProfile);
     }
 
     public static HybridInput Prepare(string root, BuilderSettings settings, DatasetSnapshot snapshot, string? source, string iteration, Action<string>? progress, CancellationToken ct)
@@ -61,7 +61,7 @@ internal static class BuilderHybrid
         var signalPath = signals is null ? null : Path.Combine(iteration, "additional-signals.json");
         if (signalPath is not null) File.WriteAllBytes(signalPath, signalBytes!);
         const int schema = 1;
-        var pages = new List<object>();
+        var examples = new List<object>();
         var samples = new List<object>();
         // Fixed probe texts cover empty, blank, repeated, punctuated, tab and newline input and
         // non-Latin characters, so evidence for edge cases is written alongside real rows.
@@ -80,29 +80,29 @@ internal static class BuilderHybrid
             if (ModelJson.Hash(text) != row.TextHash) throw new InvalidDataException("Dataset text changed after import.");
             var rowPages = row.ReadPages(text);
             var rowEvidence = Evidence(rowPages);
-            pages.Add(new { exampleId = row.Id, textHash = row.TextHash, evidence = rowEvidence });
+            examples.Add(new { exampleId = row.Id, textHash = row.TextHash, evidence = rowEvidence });
             // Only the first 16 rows are copied as samples, to keep the evidence file small.
             if (count < 16) samples.Add(new { text, pages = rowPages, evidence = rowEvidence });
             // Progress is reported every 50 rows, so a dataset under 50 rows reports nothing here.
             if (++count % 50 == 0) progress?.Invoke("Catalog matching: " + count + "/" + snapshot.Rows.Count);
         }
         ct.ThrowIfCancellationRequested();
-        ModelJson.Write(evidence, new { schema, textNormalization = "brateria-catalog-content-v1", catalogHash = matcher.CatalogHash, additionalSignalConfigurationHash = signals?.ConfigurationHash, additionalSignalMode = signals?.Mode, examples = pages, samples });
+        ModelJson.Write(evidence, new { schema, textNormalization = "brateria-catalog-content-v1", catalogHash = matcher.CatalogHash, additionalSignalConfigurationHash = signals?.ConfigurationHash, additionalSignalMode = signals?.Mode, examples, samples });
         if (signals is { })
         {
             // The anonymous rows are serialized back to JSON so the signal hits can be read by
             // property name.
-            var accessor = pages.Select(row => JsonSerializer.SerializeToElement(row, ModelJson.Options)).Select(row =>
-            { var evidence = row.GetProperty("evidence"); return evidence.GetProperty("additionalSignals"); }).ToArray();
+            var rowSignals = examples.Select(row => JsonSerializer.SerializeToElement(row, ModelJson.Options))
+                .Select(row => row.GetProperty("evidence").GetProperty("additionalSignals")).ToArray();
             ModelJson.Write(Path.Combine(iteration, "additional-signals-summary.json"), new
             {
                 source = "local-nfkc-signals-v1",
                 signalConfigurationHash = signals.ConfigurationHash,
                 mode = signals.Mode,
                 ruleCount = signals.RuleCount,
-                rowCount = accessor.Length,
-                matchedRows = accessor.Count(row => row.GetProperty("hits").GetArrayLength() > 0),
-                activeRules = accessor.SelectMany(row => row.GetProperty("hits").EnumerateArray()).GroupBy(h => h.GetProperty("ruleRef").GetString()).Select(g => new { ruleRef = g.Key, rows = accessor.Count(row => row.GetProperty("hits").EnumerateArray().Any(h => h.GetProperty("ruleRef").GetString() == g.Key)) })
+                rowCount = rowSignals.Length,
+                matchedRows = rowSignals.Count(row => row.GetProperty("hits").GetArrayLength() > 0),
+                activeRules = rowSignals.SelectMany(row => row.GetProperty("hits").EnumerateArray()).GroupBy(h => h.GetProperty("ruleRef").GetString()).Select(g => new { ruleRef = g.Key, rows = rowSignals.Count(row => row.GetProperty("hits").EnumerateArray().Any(h => h.GetProperty("ruleRef").GetString() == g.Key)) })
             });
             // The hash is cut to 12 characters for display only, which needs a hash of at least
             // that length.

@@ -17,12 +17,12 @@ public static class DatasetStore
  public static string Fingerprint(string text)=>ModelJson.Hash(Regex.Replace(text.Normalize(NormalizationForm.FormKC).ToUpperInvariant(),@"\s+"," ").Trim());
  public static void Initialize(string root,byte[] catalog,string textProfile)=>Initialize(root,catalog,textProfile,false);
  static void Initialize(string root,byte[] catalog,string textProfile,bool portableExport)
- { root=BuilderPaths.RequiredRoot(root); using var _=BuilderPaths.Lock(root,".datasets"); string p=Path.Combine(root,"settings.json"); if(File.Exists(p))
-  { var s=LoadSettings(root); string cp=Path.Combine(root,"catalog.json"); if(ModelJson.Hash(File.ReadAllBytes(cp))!=ModelJson.Hash(catalog)) throw new InvalidDataException("The process catalog changed. Restore catalog.json or use a separate model root for a different process catalog."); if(!portableExport&&s.TextProfile!=textProfile) throw new InvalidDataException("The text extraction profile differs. Use the Designer export to import documents from another environment."); EnsureFolders(root); return; }
-  EnsureFolders(root); File.WriteAllBytes(Path.Combine(root,"catalog.json"),catalog); BuilderPaths.AtomicWrite(p,new BuilderSettings{TextProfile=textProfile});
+ { root=BuilderPaths.RequiredRoot(root); using var _=BuilderPaths.Lock(root,".datasets"); string settingsPath=Path.Combine(root,"settings.json"); if(File.Exists(settingsPath))
+  { var settings=LoadSettings(root); string catalogPath=Path.Combine(root,"catalog.json"); if(ModelJson.Hash(File.ReadAllBytes(catalogPath))!=ModelJson.Hash(catalog)) throw new InvalidDataException("The process catalog changed. Restore catalog.json or use a separate model root for a different process catalog."); if(!portableExport&&settings.TextProfile!=textProfile) throw new InvalidDataException("The text extraction profile differs. Use the Designer export to import documents from another environment."); EnsureFolders(root); return; }
+  EnsureFolders(root); File.WriteAllBytes(Path.Combine(root,"catalog.json"),catalog); BuilderPaths.AtomicWrite(settingsPath,new BuilderSettings{TextProfile=textProfile});
  }
  static void EnsureFolders(string root)
- { foreach(string r in Roles)Directory.CreateDirectory(Path.Combine(root,"data","incoming",r+"_data")); foreach(string d in new[]{"data/datasets","data/iterations","models/versions"})Directory.CreateDirectory(Path.Combine(root,d));
+ { foreach(string r in Roles)Directory.CreateDirectory(Path.Combine(root,"data","incoming",r+"_data")); foreach(string folder in new[]{"data/datasets","data/iterations","models/versions"})Directory.CreateDirectory(Path.Combine(root,folder));
  }
  public static ImportResult ImportFromLocator(string root,byte[] catalog,string textProfile,string role,IEnumerable<ImportDocument> documents,CancellationToken ct=default)
  { if(string.IsNullOrWhiteSpace(textProfile))throw new InvalidDataException("Text extraction profile is required.");
@@ -31,21 +31,21 @@ public static class DatasetStore
   // The import profile is stored only when training documents were imported or matched as
   // duplicates.
   if(role=="training"&&(result.Imported>0||result.Duplicates>0))
-  { var s=LoadSettings(root); s.ImportTextProfile=textProfile; BuilderPaths.AtomicWrite(Path.Combine(root,"settings.json"),s);
+  { var settings=LoadSettings(root); settings.ImportTextProfile=textProfile; BuilderPaths.AtomicWrite(Path.Combine(root,"settings.json"),settings);
   }
   return result;
  }
- public static BuilderSettings LoadSettings(string root){var s=ModelJson.Read<BuilderSettings>(Path.Combine(root,"settings.json"));s.Validate();return s;}
+ public static BuilderSettings LoadSettings(string root){var settings=ModelJson.Read<BuilderSettings>(Path.Combine(root,"settings.json"));settings.Validate();return settings;}
  public static List<DatasetRow> ReadAll(string root)
- { var bs=new List<DatasetRow>(); string d=Path.Combine(root,"data","datasets"); if(!Directory.Exists(d))return bs; string profile=LoadSettings(root).TextProfile; string catalogHash=ModelJson.Hash(File.ReadAllBytes(Path.Combine(root,"catalog.json")));
+ { var rows=new List<DatasetRow>(); string datasets=Path.Combine(root,"data","datasets"); if(!Directory.Exists(datasets))return rows; string profile=LoadSettings(root).TextProfile; string catalogHash=ModelJson.Hash(File.ReadAllBytes(Path.Combine(root,"catalog.json")));
   // Batches are read in ordinal folder order so the row order is repeatable. Every manifest must
   // carry schema 1 and the root's current text profile and catalog hash.
-  foreach(string dir in Directory.GetDirectories(d).OrderBy(x=>x,StringComparer.Ordinal)){var batch=ModelJson.Read<DatasetBatch>(Path.Combine(dir,"manifest.json"));if(batch.Schema!=1||batch.TextProfile!=profile||batch.CatalogHash!=catalogHash)throw new InvalidDataException("Dataset manifest does not match this model root.");foreach(var r in batch.Rows){r.TextPath=BuilderPaths.Inside(dir,r.TextPath);r.ExtractionProfile=batch.ExtractionProfile??batch.TextProfile;bs.Add(r);}}
+  foreach(string dir in Directory.GetDirectories(datasets).OrderBy(x=>x,StringComparer.Ordinal)){var batch=ModelJson.Read<DatasetBatch>(Path.Combine(dir,"manifest.json"));if(batch.Schema!=1||batch.TextProfile!=profile||batch.CatalogHash!=catalogHash)throw new InvalidDataException("Dataset manifest does not match this model root.");foreach(var r in batch.Rows){r.TextPath=BuilderPaths.Inside(dir,r.TextPath);r.ExtractionProfile=batch.ExtractionProfile??batch.TextProfile;rows.Add(r);}}
   var metadata=Metadata(root);
   // Page metadata overrides manifest values per fingerprint, but only if its TextHash still
   // matches the row; a mismatch means the side file describes different text.
-  foreach(var r in bs)if(metadata.TryGetValue(r.Fingerprint,out var m)){if(m.TextHash!=r.TextHash)throw new InvalidDataException("DATASET_PAGE_METADATA_MISMATCH");r.PageLengths=m.PageLengths;r.GroupId=m.GroupId;r.ExtractionProfile=m.ExtractionProfile??r.ExtractionProfile;r.WorkProcessKey=m.WorkProcessKey??r.WorkProcessKey;}
-  return bs;
+  foreach(var r in rows)if(metadata.TryGetValue(r.Fingerprint,out var m)){if(m.TextHash!=r.TextHash)throw new InvalidDataException("DATASET_PAGE_METADATA_MISMATCH");r.PageLengths=m.PageLengths;r.GroupId=m.GroupId;r.ExtractionProfile=m.ExtractionProfile??r.ExtractionProfile;r.WorkProcessKey=m.WorkProcessKey??r.WorkProcessKey;}
+  return rows;
  }
  public static ImportResult Import(string root,string role,IEnumerable<ImportDocument> documents,CancellationToken ct=default,string? extractionProfile=null)
  { if(!Roles.Contains(role))throw new ArgumentException("Invalid dataset role.");
@@ -98,7 +98,7 @@ public static class DatasetStore
   var work=Path.Combine(root,"data","incoming",role+"_data",batchId);Directory.CreateDirectory(work);
   var batch=new DatasetBatch{Id=batchId,TextProfile=settings.TextProfile,ExtractionProfile=extractionProfile,CatalogHash=ModelJson.Hash(File.ReadAllBytes(Path.Combine(root,"catalog.json")))};
   foreach(var (doc,fp) in accepted)
-  { ct.ThrowIfCancellationRequested(); string foldId="label-"+ModelJson.Hash(doc.Label)[..20];string batchPoint=Guid.NewGuid().ToString("N"); if(batch.LabelFolders.TryGetValue(foldId,out string? existingLabel)&&existingLabel!=doc.Label)throw new InvalidDataException("Label folder hash collision.");string rel=Path.Combine(foldId,batchPoint+".txt");Directory.CreateDirectory(Path.Combine(work,foldId));File.WriteAllText(Path.Combine(work,rel),doc.Text,new UTF8Encoding(false));batch.LabelFolders[foldId]=doc.Label;batch.Rows.Add(new DatasetRow{Id=batchPoint,TextPath=rel,TextHash=ModelJson.Hash(doc.Text),Fingerprint=fp,Label=doc.Label,Role=role,Source=doc.Source,GroupId=doc.GroupId,WorkProcessKey=doc.WorkProcessKey,PageLengths=doc.Pages?.ToDictionary(p=>p.Key,p=>p.Value.Length)});
+  { ct.ThrowIfCancellationRequested(); string labelFolder="label-"+ModelJson.Hash(doc.Label)[..20];string rowId=Guid.NewGuid().ToString("N"); if(batch.LabelFolders.TryGetValue(labelFolder,out string? existingLabel)&&existingLabel!=doc.Label)throw new InvalidDataException("Label folder hash collision.");string relativePath=Path.Combine(labelFolder,rowId+".txt");Directory.CreateDirectory(Path.Combine(work,labelFolder));File.WriteAllText(Path.Combine(work,relativePath),doc.Text,new UTF8Encoding(false));batch.LabelFolders[labelFolder]=doc.Label;batch.Rows.Add(new DatasetRow{Id=rowId,TextPath=relativePath,TextHash=ModelJson.Hash(doc.Text),Fingerprint=fp,Label=doc.Label,Role=role,Source=doc.Source,GroupId=doc.GroupId,WorkProcessKey=doc.WorkProcessKey,PageLengths=doc.Pages?.ToDictionary(p=>p.Key,p=>p.Value.Length)});
   }
   // Cancellation is checked once more before the move, which is the last point where the import
   // can still be abandoned without effect.
@@ -112,7 +112,7 @@ public static class DatasetStore
   // Ordering by fingerprint makes the snapshot identity independent of batch layout.
   var rows=ReadAll(root).Where(r=>r.Role==role).OrderBy(r=>r.Fingerprint,StringComparer.Ordinal).ToList();
   // Every file is checked against both hashes, so any edit after import is detected.
-  foreach(var r in rows){string t=Encoding.UTF8.GetString(File.ReadAllBytes(r.TextPath));if(ModelJson.Hash(t)!=r.TextHash||Fingerprint(t)!=r.Fingerprint)throw new InvalidDataException("Dataset text changed after import.");}
+  foreach(var r in rows){string text=Encoding.UTF8.GetString(File.ReadAllBytes(r.TextPath));if(ModelJson.Hash(text)!=r.TextHash||Fingerprint(text)!=r.Fingerprint)throw new InvalidDataException("Dataset text changed after import.");}
   return new DatasetSnapshot(SnapshotIdentity(rows),rows);
  }
  /// <summary>

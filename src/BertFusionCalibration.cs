@@ -1,4 +1,3 @@
-using System.IO;
 using CESelectionListModel;
 
 namespace CESelectionListBuilder;
@@ -195,7 +194,7 @@ public static class BertFusionCalibration
     /// When SVM evidence is missing, the prediction is the unmatched sentinel. Such a row counts as
     /// correct only if that sentinel is what was expected.
     /// </summary>
-    private static bool Correct(FusionObservation o, BertFusionRanking r) => (o.Evidence.SvmAvailable ? r.Labels[r.Order[0]] : "__SELECTIONLIST_UNMATCHED__") == o.Expected;
+    private static bool Correct(FusionObservation o, BertFusionRanking r) => (o.Evidence.SvmAvailable ? r.Labels[r.Order[0]] : DatasetStore.UnknownLabel) == o.Expected;
     private static FusionDevelopmentComparison Compare(IReadOnlyList<FusionObservation> rows, BertFusionRecipe recipe, string[] labels)
     {
         var predictions = rows.Select(o => (Observation: o, Base: BertFusion.Rank(o.Evidence, new BertFusionRecipe(0, 60)), Combined: BertFusion.Rank(o.Evidence, recipe))).ToArray();
@@ -209,7 +208,7 @@ public static class BertFusionCalibration
                 foreach (var p in predictions)
                 {
                     var r = combined ? p.Combined : p.Base;
-                    var predicted = p.Observation.Evidence.SvmAvailable ? r.Labels[r.Order[0]] : "__SELECTIONLIST_UNMATCHED__";
+                    var predicted = p.Observation.Evidence.SvmAvailable ? r.Labels[r.Order[0]] : DatasetStore.UnknownLabel;
                     var actual = p.Observation.Expected == label;
                     if (predicted == label) { if (actual) tp++; else fp++; }
                     else if (actual) fn++;
@@ -236,7 +235,7 @@ public static class BertFusionCalibration
     /// BERT hashes must also be unique. Each expected value must be a pair label or the unmatched
     /// sentinel. An empty set is rejected.
     /// </summary>
-    private static void ValidateRows(BertFusionBinding pair, IReadOnlyList<FusionObservation> rows) { pair.Validate(); foreach (var row in rows) { BertFusion.ValidateCoverage(row.Evidence.Labels, row.Evidence.BertActiveLabels); if (!pair.BertActiveLabels.ToHashSet(StringComparer.Ordinal).SetEquals(row.Evidence.BertActiveLabels)) throw new InvalidDataException("Fusion development observations have inconsistent active-label coverage."); } if (rows.Count == 0 || rows.Select(o => o.Id).Distinct().Count() != rows.Count || rows.Any(o => string.IsNullOrWhiteSpace(o.Id) || string.IsNullOrWhiteSpace(o.Expected) || (!pair.Labels.Contains(o.Expected, StringComparer.Ordinal) && o.Expected != "__SELECTIONLIST_UNMATCHED__") || !o.Evidence.Labels.SequenceEqual(pair.Labels))) throw new InvalidDataException("Invalid or duplicate fusion evaluation observations."); var hashes = rows.Select(o => o.BertTextHash).Where(s => !string.IsNullOrEmpty(s)).ToArray(); if (hashes.Distinct().Count() != hashes.Length) throw new InvalidDataException("Duplicate BERT input in evaluation set."); }
-    private static bool BaseCorrect((FusionObservation Observation, BertFusionRanking Ranking) r) => (r.Observation.Evidence.SvmAvailable ? r.Ranking.SvmTop : "__SELECTIONLIST_UNMATCHED__") == r.Observation.Expected;
-    private static bool BertCorrect((FusionObservation Observation, BertFusionRanking Ranking) r) => (r.Observation.Evidence.BertAvailable && !r.Ranking.BertUnknown ? r.Ranking.BertTop : "__SELECTIONLIST_UNMATCHED__") == r.Observation.Expected;
+    private static void ValidateRows(BertFusionBinding pair, IReadOnlyList<FusionObservation> rows) { pair.Validate(); foreach (var row in rows) { BertFusion.ValidateCoverage(row.Evidence.Labels, row.Evidence.BertActiveLabels); if (!pair.BertActiveLabels.ToHashSet(StringComparer.Ordinal).SetEquals(row.Evidence.BertActiveLabels)) throw new InvalidDataException("Fusion development observations have inconsistent active-label coverage."); } if (rows.Count == 0 || rows.Select(o => o.Id).Distinct().Count() != rows.Count || rows.Any(o => string.IsNullOrWhiteSpace(o.Id) || string.IsNullOrWhiteSpace(o.Expected) || (!pair.Labels.Contains(o.Expected, StringComparer.Ordinal) && o.Expected != DatasetStore.UnknownLabel) || !o.Evidence.Labels.SequenceEqual(pair.Labels))) throw new InvalidDataException("Invalid or duplicate fusion evaluation observations."); var hashes = rows.Select(o => o.BertTextHash).Where(s => !string.IsNullOrEmpty(s)).ToArray(); if (hashes.Distinct().Count() != hashes.Length) throw new InvalidDataException("Duplicate BERT input in evaluation set."); }
+    private static bool BaseCorrect((FusionObservation Observation, BertFusionRanking Ranking) r) => (r.Observation.Evidence.SvmAvailable ? r.Ranking.SvmTop : DatasetStore.UnknownLabel) == r.Observation.Expected;
+    private static bool BertCorrect((FusionObservation Observation, BertFusionRanking Ranking) r) => (r.Observation.Evidence.BertAvailable && !r.Ranking.BertUnknown ? r.Ranking.BertTop : DatasetStore.UnknownLabel) == r.Observation.Expected;
 }
